@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="apifilelist.aspx.cs" Inherits="apifilelist" %>
