@@ -32,6 +32,7 @@ check() { # name, expected, actual
     if [ "$2" == "$3" ]; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL $1: expected [$2], got [$3]"; fi
 }
 get() { curl -s -b "$tmp/jar" -c "$tmp/jar" "$site$1"; }
+header() { grep -i "^$1:" <<< "$headers" | cut -d' ' -f2- | tr -d '\r'; }
 list="/src/api_fe/apifilelist.aspx"
 upfile="/src/api_fe/api_feapiupfile.aspx"
 
@@ -77,15 +78,13 @@ check "fileinfo, text" '[{"Height":0,"Width":0,"Size":0,"Extension":null}]' \
 # preview
 check "preview, image" "$png" "$(get "$list?name=news&type=preview&filename=pic.png")"
 headers=$(curl -s -b "$tmp/jar" -D - -o "$tmp/preview" "$site$list?name=news&type=preview&filename=notes.txt")
-check "preview, text is an attachment" "attachment; filename=notes.txt" \
-    "$(grep -i '^Content-Disposition:' <<< "$headers" | cut -d' ' -f2- | tr -d '\r')"
+check "preview, text is an attachment" "attachment; filename=notes.txt" "$(header Content-Disposition)"
 check "preview, text body" "same" "$(cmp -s "$tmp/preview" "$news/notes.txt" && echo same)"
 
 # Download: the newest file of the content
 headers=$(curl -s -b "$tmp/jar" -D - -o "$tmp/download" "$site$upfile?name=nr_table_download&ci=5")
-check "download, name" "attachment; filename=new.bin" \
-    "$(grep -i '^Content-Disposition:' <<< "$headers" | cut -d' ' -f2- | tr -d '\r')"
-check "download, type" "application/x-test" "$(grep -i '^Content-Type:' <<< "$headers" | cut -d' ' -f2- | tr -d '\r')"
+check "download, name" "attachment; filename=new.bin" "$(header Content-Disposition)"
+check "download, type" "application/x-test" "$(header Content-Type)"
 check "download, bytes" "same" "$(cmp -s "$tmp/download" "$tmp/new.bin" && echo same)"
 check "download, no name" "Locación no localizada." "$(get "$upfile?ci=5")"
 
