@@ -316,6 +316,7 @@ public partial class apifilelist : System.Web.UI.Page
         {
             System.IO.FileInfo fi = new System.IO.FileInfo(filePath);
             ms.Write(pdata, 0, pdata.Length); // Write a data to MemoryStream
+            ms.Position = 0; // Decode from the start of the data
             System.Drawing.Image img = System.Drawing.Image.FromStream(ms, true);
 
             r.Height = img.Height;
@@ -354,6 +355,7 @@ public partial class apifilelist : System.Web.UI.Page
         try
         {
             ms.Write(pdata, 0, pdata.Length); // Write a data to MemoryStream
+            ms.Position = 0; // Decode from the start of the data
             System.Drawing.Image img = System.Drawing.Image.FromStream(ms, true);
                 
             string b64file = Convert.ToBase64String(pdata);
