@@ -168,25 +168,25 @@ public partial class apifilelist : System.Web.UI.Page
         string[] files = Directory.GetFiles(folderPath);
 
         FileInfo fi = null;
-        foreach (String Str in files)
+        foreach (String file in files)
         {
             try
             {
-                fi = new FileInfo(Str);
+                fi = new FileInfo(file);
             }
             catch (System.IO.FileNotFoundException)
             {
                 continue;
             }
 
-            fileItemModel g = new fileItemModel();
-            g.Name = fi.Name;
-            g.Extension = fi.Extension.ToUpper();
-            g.Length = fi.Length / 1024;
-            g.LastWrite = fi.LastWriteTime;
-            g.FormattedDateTime = formatDateTime(fi.LastWriteTime);
-            g.FullPath = Str;
-            filesList.Add(g);
+            fileItemModel item = new fileItemModel();
+            item.Name = fi.Name;
+            item.Extension = fi.Extension.ToUpper();
+            item.Length = fi.Length / 1024;
+            item.LastWrite = fi.LastWriteTime;
+            item.FormattedDateTime = formatDateTime(fi.LastWriteTime);
+            item.FullPath = file;
+            filesList.Add(item);
         }
 
 
@@ -216,7 +216,7 @@ public partial class apifilelist : System.Web.UI.Page
         if (string.IsNullOrEmpty(filter))
             result = filesList;
         else
-            result = filesList.FindAll(y => y.Name.ToLower().Contains(filter.ToLower()));
+            result = filesList.FindAll(item => item.Name.ToLower().Contains(filter.ToLower()));
 
         var myresults = JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.Indented).ToString();
 
