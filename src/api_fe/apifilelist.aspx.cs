@@ -122,8 +122,7 @@ public partial class apifilelist : System.Web.UI.Page
     protected string unknowLocation()
     {
         List<fileItemModel> result = new List<fileItemModel> { };
-        string myresults = JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.Indented).ToString();
-        return myresults;
+        return JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.Indented);
     }
 
     protected string getPath(string parameterName)
@@ -142,8 +141,7 @@ public partial class apifilelist : System.Web.UI.Page
         dt.TableName = "data";
         da.Fill(dt);
         conn.Close();
-        int a = dt.Rows.Count;
-        if (a > 0)
+        if (dt.Rows.Count > 0)
         {
             return Server.MapPath(dt.Rows[0].ItemArray[0].ToString());
         }
@@ -156,16 +154,13 @@ public partial class apifilelist : System.Web.UI.Page
         List<fileItemModel> filesList = new List<fileItemModel> { };
         List<fileItemModel> result = new List<fileItemModel> { };
 
-        string folderPath = path;
-
-        if (string.IsNullOrEmpty(path) || !Directory.Exists(folderPath))
+        if (string.IsNullOrEmpty(path) || !Directory.Exists(path))
         {
-            var emptyresult = JsonConvert.SerializeObject(filesList, Newtonsoft.Json.Formatting.Indented).ToString();
-            return emptyresult;
+            return JsonConvert.SerializeObject(filesList, Newtonsoft.Json.Formatting.Indented);
         }
 
 
-        string[] files = Directory.GetFiles(folderPath);
+        string[] files = Directory.GetFiles(path);
 
         FileInfo fi = null;
         foreach (String file in files)
@@ -218,9 +213,7 @@ public partial class apifilelist : System.Web.UI.Page
         else
             result = filesList.FindAll(item => item.Name.ToLower().Contains(filter.ToLower()));
 
-        var myresults = JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.Indented).ToString();
-
-        return myresults;
+        return JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.Indented);
     
     }
 
@@ -326,12 +319,10 @@ public partial class apifilelist : System.Web.UI.Page
 
             result.Add(r);
 
-            var results = JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.Indented).ToString();
-
-            return results;
+            return JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.Indented);
         }
 
-        catch (Exception sysex)
+        catch (Exception)
         {
             r.Height = 0;
             r.Width = 0;
@@ -339,9 +330,7 @@ public partial class apifilelist : System.Web.UI.Page
 
             result.Add(r);
 
-            var results = JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.Indented).ToString();
-
-            return results;
+            return JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.Indented);
         }
         
     }
@@ -358,10 +347,9 @@ public partial class apifilelist : System.Web.UI.Page
             ms.Position = 0; // Decode from the start of the data
             System.Drawing.Image img = System.Drawing.Image.FromStream(ms, true);
                 
-            string b64file = Convert.ToBase64String(pdata);
-            return b64file;
+            return Convert.ToBase64String(pdata);
         }
-        catch (Exception sysex)
+        catch (Exception)
         {
             return "No image file specified.";
         }
